@@ -212,7 +212,7 @@ namespace _3dAdd
                         // make it as big as it can be
                         bool flag = true;
                         // Grows a cube from (x,y,z) one step at a time while every voxel inside it
-                        // is filled. Growth also stops once x + boxsize reaches the volume size.
+                        // is filled. Growth also stops once the grown cube would not fit the volume.
                         do
                         {
                             for (int q = x; q < x + boxsize && flag != false && q < size; q++)
@@ -233,17 +233,20 @@ namespace _3dAdd
                             {
                                 boxsize++;
                             }
-                        } while (flag == true && x + boxsize < size);
+                        } while (flag == true && x + boxsize <= size && y + boxsize <= size && z + boxsize <= size);
                         boxsize--; // the for loop goes one too far
                         box b; b.x = x; b.y = y; b.z = z; b.r = boxsize;
-                        boxes.Add(b);
+                        if (boxsize > 0)
+                        {
+                            boxes.Add(b);
+                        }
 
                         // clear the box
-                        for (int q = x; q <= boxsize; q++)
+                        for (int q = x; q < x + boxsize; q++)
                         {
-                            for (int w = y; w <= boxsize; w++)
+                            for (int w = y; w < y + boxsize; w++)
                             {
-                                for (int e = z; e <= boxsize; e++)
+                                for (int e = z; e < z + boxsize; e++)
                                 {
                                     space[q, w, e] = false;
                                 }
@@ -268,10 +271,10 @@ namespace _3dAdd
             sw.WriteLine("v {0} {1} {2}", x + r, y, z);
             sw.WriteLine("v {0} {1} {2}", x + r, y + r, z);
             sw.WriteLine("v {0} {1} {2}", x, y + r, z);
+            sw.WriteLine("v {0} {1} {2}", x, y + r, z + r);
             sw.WriteLine("v {0} {1} {2}", x + r, y + r, z + r);
             sw.WriteLine("v {0} {1} {2}", x + r, y, z + r);
             sw.WriteLine("v {0} {1} {2}", x, y, z + r);
-            sw.WriteLine("v {0} {1} {2}", x, y + r, z + r);
             // Face indices are offsets into the eight vertices written just above, in that order.
             // Reordering the "v" lines would scramble every face. Each "a//" leaves the texture
             // and normal slots empty.
