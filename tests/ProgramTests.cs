@@ -90,28 +90,31 @@ namespace _3dAdd.Tests
         [Fact]
         public void CubesCoverExactlyTheSolidVoxels()
         {
-            // An L of black on white, with a white margin; the image is wider than it is tall.
+            // An L of black on white, with a white margin, the image wider than it is tall; and bars
+            // along the bottom and the sides, which must grow no cube past the volume's edges.
             int h = 8;
-            Bitmap bmp = draw(10, h, (x, y) => x >= 1 && y >= 1 && y < 7 && (x < 3 || (y >= 5 && x < 6)));
-            int[,,] covered = new int[h, h, h];
-            foreach (int[][] cube in convert(bmp))
+            foreach (Bitmap bmp in new[] { draw(10, h, (x, y) => x >= 1 && y >= 1 && y < 7 && (x < 3 || (y >= 5 && x < 6))), draw(h, h, (x, y) => y == h - 1 || x < 2 || x == h - 1) })
             {
-                int[] lo = Enumerable.Range(0, 3).Select(a => cube.Min(c => c[a])).ToArray();
-                int[] hi = Enumerable.Range(0, 3).Select(a => cube.Max(c => c[a])).ToArray();
-                Assert.True(hi[0] - lo[0] > 0 && hi[0] - lo[0] == hi[1] - lo[1] && hi[0] - lo[0] == hi[2] - lo[2]);
-                Assert.True(cube.All(c => Enumerable.Range(0, 3).All(a => c[a] == lo[a] || c[a] == hi[a])));
-                for (int x = lo[0]; x < hi[0]; x++)
-                    for (int y = lo[1]; y < hi[1]; y++)
-                        for (int z = lo[2]; z < hi[2]; z++)
-                            covered[x, y, z]++;
+                int[,,] covered = new int[h, h, h];
+                foreach (int[][] cube in convert(bmp))
+                {
+                    int[] lo = Enumerable.Range(0, 3).Select(a => cube.Min(c => c[a])).ToArray();
+                    int[] hi = Enumerable.Range(0, 3).Select(a => cube.Max(c => c[a])).ToArray();
+                    Assert.True(hi[0] - lo[0] > 0 && hi[0] - lo[0] == hi[1] - lo[1] && hi[0] - lo[0] == hi[2] - lo[2]);
+                    Assert.True(cube.All(c => Enumerable.Range(0, 3).All(a => c[a] == lo[a] || c[a] == hi[a])));
+                    for (int x = lo[0]; x < hi[0]; x++)
+                        for (int y = lo[1]; y < hi[1]; y++)
+                            for (int z = lo[2]; z < hi[2]; z++)
+                                covered[x, y, z]++;
+                }
+                for (int x = 0; x < h; x++)
+                    for (int y = 0; y < h; y++)
+                        for (int z = 0; z < h; z++)
+                        {
+                            bool solid = bmp.GetPixel(x, y).R == 0 && bmp.GetPixel(z, y).R == 0;
+                            Assert.True(covered[x, y, z] == (solid ? 1 : 0), string.Format("voxel {0},{1},{2} covered {3} times", x, y, z, covered[x, y, z]));
+                        }
             }
-            for (int x = 0; x < h; x++)
-                for (int y = 0; y < h; y++)
-                    for (int z = 0; z < h; z++)
-                    {
-                        bool solid = bmp.GetPixel(x, y).R == 0 && bmp.GetPixel(z, y).R == 0;
-                        Assert.True(covered[x, y, z] == (solid ? 1 : 0), string.Format("voxel {0},{1},{2} covered {3} times", x, y, z, covered[x, y, z]));
-                    }
         }
 
         [Fact]
