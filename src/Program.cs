@@ -121,14 +121,14 @@ namespace _3dAdd
 
         }
 
-        static void boxMethod(string of)
+        static void boxMethod(string outputFile)
         {
             int h = image1.Height;
             // The volume is a cube of side Height, and GetPixel is called with x and z up to
             // Height-1. An image narrower than it is tall throws, and Main reports the error.
             // Memory grows as h³; h=512 gives about 134 million bools.
             bool[,,] space = new bool[h, h, h];
-            StreamWriter sw = new StreamWriter(of);
+            StreamWriter sw = new StreamWriter(outputFile);
             for (int y = 0; y < h; y++)
             {
                 for(int x = 0; x < h; x++)
@@ -182,11 +182,11 @@ namespace _3dAdd
             public int r;
         }
 
-        static void cubeMethod(string of)
+        static void cubeMethod(string outputFile)
         {
             int size = image1.Height;
             bool[,,] space = new bool[size, size, size];
-            StreamWriter sw = new StreamWriter(of);
+            StreamWriter sw = new StreamWriter(outputFile);
             List<box> boxes = new List<box>();
 
             // raytrace in a new 3d array
