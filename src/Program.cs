@@ -210,30 +210,30 @@ namespace _3dAdd
                     {
                         int boxsize = 0;
                         // make it as big as it can be
-                        bool flag = true;
+                        bool filled = true;
                         // Grows a cube from (x,y,z) one step at a time while every voxel inside it
                         // is filled. Growth also stops once the grown cube would not fit the volume.
                         do
                         {
-                            for (int q = x; q < x + boxsize && flag != false && q < size; q++)
+                            for (int q = x; q < x + boxsize && filled != false && q < size; q++)
                             {
-                                for (int w = y; w < y + boxsize && flag != false && w < size; w++)
+                                for (int w = y; w < y + boxsize && filled != false && w < size; w++)
                                 {
-                                    for (int e = z; e < z + boxsize && flag != false && e < size; e++)
+                                    for (int e = z; e < z + boxsize && filled != false && e < size; e++)
                                     {
                                         if (!space[q, w, e])
                                         {
-                                            flag = false;
+                                            filled = false;
                                         }
 
                                     }
                                 }
                             }
-                            if (flag != false)
+                            if (filled != false)
                             {
                                 boxsize++;
                             }
-                        } while (flag == true && x + boxsize <= size && y + boxsize <= size && z + boxsize <= size);
+                        } while (filled == true && x + boxsize <= size && y + boxsize <= size && z + boxsize <= size);
                         boxsize--; // the for loop goes one too far
                         box b; b.x = x; b.y = y; b.z = z; b.r = boxsize;
                         if (boxsize > 0)
