@@ -12,7 +12,7 @@ namespace _3dAdd
         /// counter is shared by every writeCube call and must grow in step with the "v" lines
         /// actually written.
         /// </summary>
-        static int totalVerticesWritten = 1;
+        static int nextVertexIndex = 1;
         static Bitmap image1;
 
         static void Main(string[] args)
@@ -278,15 +278,15 @@ namespace _3dAdd
             // Face indices are offsets into the eight vertices written just above, in that order.
             // Reordering the "v" lines would scramble every face. Each "a//" leaves the texture
             // and normal slots empty.
-            sw.WriteLine("f {0}// {1}// {2}// {3}//", totalVerticesWritten + 3, totalVerticesWritten + 2, totalVerticesWritten + 1, totalVerticesWritten);
-            sw.WriteLine("f {0}// {1}// {2}// {3}//", totalVerticesWritten + 7, totalVerticesWritten + 6, totalVerticesWritten + 5, totalVerticesWritten + 4);
-            sw.WriteLine("f {0}// {1}// {2}// {3}//", totalVerticesWritten, totalVerticesWritten + 1, totalVerticesWritten + 6, totalVerticesWritten + 7);
-            sw.WriteLine("f {0}// {1}// {2}// {3}//", totalVerticesWritten + 3, totalVerticesWritten, totalVerticesWritten + 7, totalVerticesWritten + 4);
-            sw.WriteLine("f {0}// {1}// {2}// {3}//", totalVerticesWritten + 2, totalVerticesWritten + 3, totalVerticesWritten + 4, totalVerticesWritten + 5);
-            sw.WriteLine("f {0}// {1}// {2}// {3}//", totalVerticesWritten + 1, totalVerticesWritten + 2, totalVerticesWritten + 5, totalVerticesWritten + 6);
+            sw.WriteLine("f {0}// {1}// {2}// {3}//", nextVertexIndex + 3, nextVertexIndex + 2, nextVertexIndex + 1, nextVertexIndex);
+            sw.WriteLine("f {0}// {1}// {2}// {3}//", nextVertexIndex + 7, nextVertexIndex + 6, nextVertexIndex + 5, nextVertexIndex + 4);
+            sw.WriteLine("f {0}// {1}// {2}// {3}//", nextVertexIndex, nextVertexIndex + 1, nextVertexIndex + 6, nextVertexIndex + 7);
+            sw.WriteLine("f {0}// {1}// {2}// {3}//", nextVertexIndex + 3, nextVertexIndex, nextVertexIndex + 7, nextVertexIndex + 4);
+            sw.WriteLine("f {0}// {1}// {2}// {3}//", nextVertexIndex + 2, nextVertexIndex + 3, nextVertexIndex + 4, nextVertexIndex + 5);
+            sw.WriteLine("f {0}// {1}// {2}// {3}//", nextVertexIndex + 1, nextVertexIndex + 2, nextVertexIndex + 5, nextVertexIndex + 6);
             // Advances past this cube's eight vertices, so the second cube's faces start at index
             // 9.
-            totalVerticesWritten += 8;
+            nextVertexIndex += 8;
         }
 
         static void writeVertex(StreamWriter sw, int x, int y, int z)
